@@ -521,6 +521,23 @@ namespace FENVOZO.BurnMedia
                 {
                     return new GeneralCommand((o) =>
                     {
+                        MsftDiscFormat2Data discFormatData = null;
+                        try
+                        {
+                            discFormatData = new MsftDiscFormat2DataClass();
+                            discFormatData.Recorder = m_SelectedDevice;
+                            MediaType = discFormatData.CurrentPhysicalMediaType.ToString();
+                        }
+                        catch (COMException)
+                        {
+                        }
+                        finally
+                        {
+                            if (discFormatData != null)
+                            {
+                                Marshal.ReleaseComObject(discFormatData);
+                            }
+                        }
                     },
                     (o) =>
                     {
@@ -806,7 +823,7 @@ namespace FENVOZO.BurnMedia
             {
                 // Only the file name, not its full path, is put into the status text.
                 FileInfo fileInfo = new FileInfo(currentFile);
-                BurnStatusText = string.Format(ResLoader.LoadString("ID_AddingFile"), fileInfo.Name);
+                BurnData.StatusMessage = string.Format(ResLoader.LoadString("ID_AddingFile"), fileInfo.Name);
 
                 BurnData.Task = BURN_MEDIA_TASK.BURN_MEDIA_TASK_FILE_SYSTEM;
                 ReportProgress(BurnData);
