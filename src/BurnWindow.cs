@@ -34,7 +34,8 @@ namespace FENVOZO.BurnMedia
         {
             Text = ResLoader.LoadString("ID_刻录光盘");
             AutoSize = true;
-            var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false };
+            var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false,
+                Padding = new Padding(0, 0, 0, 12) };
             layout.Controls.AddRange(new Control[]
             {
                 Row(new Label { Text = ResLoader.LoadString("ID_刻录机"), AutoSize = true }, m_Devices),
