@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using IMAPI2.Interop;
 
 namespace System.Management
 {
@@ -112,7 +113,7 @@ namespace System.Management
         /// </summary>
         private static Dictionary<string, string> Look()
         {
-            string drives = Environment.GetEnvironmentVariable("IMAPI2_DRIVES");
+            string drives = Disc.Drives;
             if (drives == null || !Directory.Exists(drives))
             {
                 return new Dictionary<string, string>();

@@ -42,7 +42,7 @@ namespace IMAPI2.MediaItem
 
         internal static long OnDisc(FileInfo file)
         {
-            return (file.Length + 2047) / 2048 * 2048;
+            return (long)Disc.Sectors(file.Length) * Disc.SectorSize;
         }
     }
 
