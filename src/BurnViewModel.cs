@@ -168,11 +168,11 @@ namespace FENVOZO.BurnMedia
             try
             {
                 discFormatData = new MsftDiscFormat2DataClass();
-                if (!discFormatData.IsCurrentMediaSupported(discRecorder))
+                if (discRecorder == null || !discFormatData.IsCurrentMediaSupported(discRecorder))
                 {
-                    // With no supported disc, the limit is set to long.MaxValue. The size
-                    // comparison in the burn command's CanExecute then never blocks, and only the
-                    // other conditions apply.
+                    // With no recorder or no supported disc, the limit is set to long.MaxValue. The
+                    // size comparison in the burn command's CanExecute then never blocks, and only
+                    // the other conditions apply.
                     MaxMediaSize = long.MaxValue;
                     return;
                 }
@@ -199,6 +199,8 @@ namespace FENVOZO.BurnMedia
             }
             catch (COMException)
             {
+                // A disc that can't be measured leaves the capacity unknown, not the last disc's.
+                MaxMediaSize = long.MaxValue;
             }
             finally
             {
@@ -521,6 +523,10 @@ namespace FENVOZO.BurnMedia
                 {
                     return new GeneralCommand((o) =>
                     {
+                        if (m_SelectedDevice == null)
+                        {
+                            return;
+                        }
                         MsftDiscFormat2Data discFormatData = null;
                         try
                         {
@@ -713,7 +719,8 @@ namespace FENVOZO.BurnMedia
                             }
                             catch (COMException ex)
                             {
-                                MessageBox.Show(ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Question);
+                                MessageBox.Show(ex.Message, ResLoader.LoadString("ID_刻录失败"),
+                                    MessageBoxButton.OK, MessageBoxImage.Error);
                                 hr = ex.ErrorCode;
                             }
                             finally
@@ -1064,7 +1071,8 @@ namespace FENVOZO.BurnMedia
                             }
                             catch (COMException ex)
                             {
-                                MessageBox.Show(ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Question);
+                                MessageBox.Show(ex.Message, ResLoader.LoadString("ID_错误"),
+                                    MessageBoxButton.OK, MessageBoxImage.Error);
                             }
                             finally
                             {

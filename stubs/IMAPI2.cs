@@ -2,7 +2,8 @@
 // is a folder under IMAPI2_DRIVES named after its unique id, and its disc the one file in it, named
 // after its IMAPI_MEDIA_PHYSICAL_TYPE member: no file, no disc; an empty file, a blank disc;
 // otherwise the ISO image burnt so far; a read-only file, a closed disc. Plain C# types with the
-// members that the program calls; every failure reaches the caller as a COMException.
+// members that the program calls; every failure reaches the caller as a COMException, but for a
+// null recorder, whose E_POINTER the runtime turns into a NullReferenceException.
 using System;
 using System.Collections;
 using System.IO;
@@ -227,8 +228,13 @@ namespace IMAPI2.Interop
         private const int ChunkMilliseconds = 50;
         private volatile bool m_Cancel;
         private DateTime m_Start;
+        private IDiscRecorder2 m_Recorder;
 
-        public IDiscRecorder2 Recorder { get; set; }
+        public IDiscRecorder2 Recorder
+        {
+            get { return m_Recorder; }
+            set { m_Recorder = value ?? throw new NullReferenceException(); }
+        }
         public string ClientName { get; set; }
         public bool ForceMediaToBeClosed { get; set; }
         public IMAPI_BURN_VERIFICATION_LEVEL BurnVerificationLevel { get; set; }
@@ -237,6 +243,10 @@ namespace IMAPI2.Interop
 
         public bool IsCurrentMediaSupported(IDiscRecorder2 recorder)
         {
+            if (recorder == null)
+            {
+                throw new NullReferenceException();
+            }
             string disc = Disc.FileOf(recorder);
             return disc != null && !Disc.IsClosed(disc);
         }

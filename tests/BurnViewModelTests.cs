@@ -157,6 +157,11 @@ namespace FENVOZO.BurnMedia.Tests
                 model.DetectMediaTypeCommand.Execute(null);
                 Assert.Equal("IMAPI_MEDIA_TYPE_UNKNOWN", model.MediaType);
             }
+            using (var model = new BurnViewModel())
+            {
+                model.DetectMediaTypeCommand.Execute(null);
+                Assert.Null(model.MediaType);
+            }
         }
 
         [Fact]
