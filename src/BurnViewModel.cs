@@ -1035,7 +1035,7 @@ namespace FENVOZO.BurnMedia
                     new ThreadStart(
                         () =>
                         {
-                            IMAPI2.Interop.MsftDiscRecorder2 discRecorder = null;
+                            MsftDiscRecorder2 discRecorder = null;
                             MsftDiscFormat2Erase discFormatErase = null;
                             try
                             {
